@@ -62,8 +62,10 @@ namespace EquipmentExperience
             }
 
         public PatchGroup Patch( Type patchClass, Type type, string method, Type[] args, HarmonyPatchType kind,
-            string patchMethod )
+            string patchMethod = null )
             {
+            // Without a name, the patch method is the one named after its kind (Prefix, Postfix, ...).
+            patchMethod ??= kind.ToString();
             // The target is looked up with its exact argument types, so a changed signature counts
             // as missing rather than patching some other overload.
             var target = AccessTools.Method( type, method, args );

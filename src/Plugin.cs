@@ -19,6 +19,7 @@ namespace EquipmentExperience
         public static ConfigEntry<float> ParryExperienceMultiplier;
         public static ConfigEntry<float> ArmorExperiencePerMaxHealth;
         public static ConfigEntry<float> ArmorShareOfBlockExperience;
+        public static ConfigEntry<float> ShieldStaffExperiencePerShield;
 
         public static ConfigEntry<float> BaseExperience;
         public static ConfigEntry<float> ExperienceGrowth;
@@ -63,6 +64,11 @@ namespace EquipmentExperience
                     "Fraction of a block's experience (before the parry bonus) that each equipped armor piece " +
                     "also gains.",
                     new AcceptableValueRange<float>( 0f, 10f ) ) );
+            ShieldStaffExperiencePerShield = Config.Bind( "Experience", "ShieldStaffExperiencePerShield", 1f,
+                new ConfigDescription(
+                    "Experience the staff that cast a protective bubble gains when the bubble absorbs its full " +
+                    "capacity, times the bubble's skill factor; each hit gives the share of the capacity it absorbed.",
+                    new AcceptableValueRange<float>( 0f, 100f ) ) );
             BaseExperience = Config.Bind( "Leveling", "BaseExperience", 500f,
                 new ConfigDescription(
                     "Experience needed to fill the bar for the first Forge of Potential upgrade (an item at its " +
@@ -79,6 +85,8 @@ namespace EquipmentExperience
             // never sees unbound entries.
             Guardians.BindConfig(Config);
             Tiers.BindConfig( Config );
+            ItemMultipliers.BindConfig( Config );
+            CastAdrenaline.BindConfig( Config );
 
             _harmony = new Harmony( PluginGuid );
 
@@ -90,6 +98,10 @@ namespace EquipmentExperience
             Experience.GainBeforeMaxLevel = CraftingUpgradeCarryOverPatch.Group().Apply( _harmony );
             WeaponExperiencePatch.Group().Apply( _harmony );
             ArmorExperiencePatch.Group().Apply( _harmony );
+            SummonExperiencePatch.Group().Apply( _harmony );
+            ProtectionExperiencePatch.Group().Apply( _harmony );
+            RetaliationExperiencePatch.Group().Apply( _harmony );
+            CastAdrenaline.Group().Apply( _harmony );
             TooltipPatch.Group().Apply( _harmony );
             // The forge panel and Guardians are only attempted when the forge upgrade itself
             // patched; without it they would have nothing to act on.
@@ -107,7 +119,7 @@ namespace EquipmentExperience
         private void OnDestroy()
         {
             // Removes every patch under this Harmony id, so all groups are undone together.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll( PluginGuid );
         }
     }
 }

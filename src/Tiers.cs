@@ -248,7 +248,7 @@ namespace EquipmentExperience
             return parsed;
             }
 
-        private static string PrefabName( GameObject go )
+        public static string PrefabName( GameObject go )
             {
             var name = go.name;
             var clone = name.IndexOf( "(Clone)", StringComparison.Ordinal );
