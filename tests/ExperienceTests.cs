@@ -6,8 +6,6 @@ namespace EquipmentExperience.Tests;
 
 public class ExperienceTests : GameTest
 {
-    private HitData Hit(float physical, Character attacker) => new() { m_physical = physical, m_attacker = attacker };
-
     [Fact]
     public void WeaponGainsFromItsSkill()
     {
@@ -138,15 +136,6 @@ public class ExperienceTests : GameTest
         helmet.m_quality = 4;
         Assert.True(Experience.IsAtMaxCraftingLevel(helmet));
         Assert.Equal(500f, Experience.GetRequired(helmet));
-    }
-
-    private StationExtension Extension(string name)
-    {
-        var extension = new GameObject(name).AddComponent<StationExtension>();
-        extension.m_craftingStation = Workbench;
-        extension.gameObject.AddComponent<Piece>().m_name = "$piece_" + name;
-        Scene.m_prefabs.Add(extension.gameObject);
-        return extension;
     }
 
     [Fact]

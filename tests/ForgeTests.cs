@@ -153,12 +153,8 @@ public class ForgeTests : GameTest
         // two stars and one extra copy of each entry.
         var staff = Item("StaffIceShards", quality: 6, idolTier: 3);
         Db.m_recipes.Add(new Recipe { m_item = staff.m_dropPrefab.GetComponent<ItemDrop>(), m_craftingStation = Workbench });
-        foreach (string name in new[] { "Cooler", "Bellows" })
-        {
-            var extension = new GameObject(name).AddComponent<StationExtension>();
-            extension.m_craftingStation = Workbench;
-            Scene.m_prefabs.Add(extension.gameObject);
-        }
+        Extension("Cooler");
+        Extension("Bellows");
         Experience.SetExperience(staff, Experience.GetRequired(staff));
         AtForge(staff).DoCrafting(Player);
 

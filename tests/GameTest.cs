@@ -94,5 +94,16 @@ public abstract class GameTest
     protected static T Spawn<T>(T prefab, Vector3 position) where T : Character =>
         UnityEngine.Object.Instantiate(prefab.gameObject, position, Quaternion.identity).GetComponent<T>();
 
+    protected static HitData Hit(float physical, Character attacker) => new() { m_physical = physical, m_attacker = attacker };
+
+    protected StationExtension Extension(string name)
+    {
+        var extension = new GameObject(name).AddComponent<StationExtension>();
+        extension.m_craftingStation = Workbench;
+        extension.gameObject.AddComponent<Piece>().m_name = "$piece_" + name;
+        Scene.m_prefabs.Add(extension.gameObject);
+        return extension;
+    }
+
     protected static float Xp(ItemDrop.ItemData item) => Experience.GetExperience(item);
 }

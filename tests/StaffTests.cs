@@ -23,8 +23,6 @@ public class StaffTests : GameTest
         return follower;
     }
 
-    private static HitData Hit(float damage, Character attacker) => new() { m_physical = damage, m_attacker = attacker };
-
     [Fact]
     public void SummonLevelsTheStaffThatSpawnsIt()
     {
