@@ -1,6 +1,3 @@
-using System;
-using System.Runtime.CompilerServices;
-
 namespace System.Runtime.CompilerServices
     {
     // This is needed so a BepInEx.AssemblyPublicizer assembly used by a plugin
