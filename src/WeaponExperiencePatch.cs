@@ -44,27 +44,26 @@ namespace EquipmentExperience
                 // Levels the shield and a share of the armor worn for the block instead of the weapon.
                 var enemyTier = Tiers.TakeTargetTier(player.transform.position);
                 // Any raise above 1 is treated as a parry.
-                var firm = value > 1f;
+                var parry = value > 1f;
 
                 // A parry raises the skill by more than a plain block.
                 var rate = Plugin.ShieldExperienceRate.Value;
                 Experience.AddExperience(
-                    player.GetCurrentBlocker(), firm ? rate * Plugin.ParryExperienceMultiplier.Value : rate, enemyTier);
+                    player.GetCurrentBlocker(), parry ? rate * Plugin.ParryExperienceMultiplier.Value : rate, enemyTier);
                 // The armor share is based on the plain shield rate, even for a parry.
                 ArmorExperiencePatch.AddToWornArmor(player, rate * Plugin.ArmorShareOfBlockExperience.Value, enemyTier);
                 // A block never also levels the weapon.
                 return;
             }
 
-            Humanoid weaponOwner = player;
-            ItemDrop.ItemData weapon = weaponOwner.GetCurrentWeapon();
+            ItemDrop.ItemData weapon = player.GetCurrentWeapon();
             // The weapon counts for its own skill or the special-hit skill of either of its
             // attacks.
             if (weapon != null && UsesSkill(weapon, skill))
             {
                 var enemyTier = Tiers.TakeTargetTier(player.transform.position);
                 // A pickaxe's skill rises from mining, where there is no enemy tier to scale by.
-                if (weapon.m_shared.m_skillType == Skills.SkillType.Pickaxes) enemyTier = -1;
+                if (weapon.m_shared.m_skillType == Skills.SkillType.Pickaxes) enemyTier = Tiers.Unknown;
                 Experience.AddExperience(weapon, value * Plugin.WeaponExperienceRate.Value, enemyTier);
             }
         }
