@@ -79,7 +79,7 @@ namespace EquipmentExperience
             // instead of being logged as missing.
             var patch = AccessTools.Method( patchClass, patchMethod ) ??
                         throw new MissingMethodException( patchClass.Name, patchMethod );
-            var parameterNames = target.GetParameters();
+            var targetParameters = target.GetParameters();
             foreach ( var parameter in patch.GetParameters() )
             {
                 // Injected parameters (__instance, __result, ...) aren't matched to the target by
@@ -89,7 +89,7 @@ namespace EquipmentExperience
                 // A non-injected parameter with no same-named parameter on the target is recorded
                 // as missing, but the patch is still queued; Apply refuses the whole group because
                 // of it.
-                if ( Array.TrueForAll( parameterNames, p => p.Name != parameter.Name ) )
+                if ( Array.TrueForAll( targetParameters, p => p.Name != parameter.Name ) )
                     _missing.Add( $"parameter '{parameter.Name}' of {type.Name}.{method}" );
             }
 
