@@ -72,8 +72,8 @@ namespace EquipmentExperience
             return new PatchGroup( "Enemy tier tracking" )
                 // Everything behind this is optional: with it off, EnemyTier returns Unknown and
                 // the tier multiplier is always 1.
-                .With( g => g.RequireField( typeof(Character), "m_faction" ) )
-                .With( g => g.RequireMethod( typeof(WorldGenerator), "GetBiome", new[] { typeof(Vector3) } ) )
+                .RequireField( typeof(Character), "m_faction" )
+                .RequireMethod( typeof(WorldGenerator), "GetBiome", new[] { typeof(Vector3) } )
                 .Patch( typeof(Tiers), typeof(Character), "Damage", new[] { typeof(HitData) },
                     HarmonyPatchType.Prefix, nameof(DamagePrefix) )
                 // BlockAttack's attacker parameter may be null.
