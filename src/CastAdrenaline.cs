@@ -1,4 +1,5 @@
 using System;
+using BepInEx.Configuration;
 using HarmonyLib;
 
 namespace EquipmentExperience
@@ -14,7 +15,7 @@ namespace EquipmentExperience
         /// </summary>
         private static PrefabValues _values;
 
-        public static void BindConfig(BepInEx.Configuration.ConfigFile config)
+        public static void BindConfig(ConfigFile config)
         {
             _values = new PrefabValues(config.Bind("Adrenaline", "ItemAdrenalinePerCast", "StaffThunderBlood:3",
                 "Comma-separated Prefab:adrenaline entries setting how much adrenaline each attack with the item gives when it's used, replacing the vanilla amount (e.g. StaffThunderBlood:3 gives Lightning Strike 3 per cast, like the Staff of Embers; vanilla gives it none). Use the item's prefab name, as used by the spawn command. Leave empty for vanilla."));
